@@ -1,0 +1,4 @@
+internal static class AppLink {
+    public static bool Claim(string page) { return true; }
+    public static void Started() { }
+}

@@ -1,0 +1,28 @@
+// Runs the built program the way a user starts it: a fresh folder with the exe, under mono.
+using System;
+using System.Diagnostics;
+using System.IO;
+
+internal static class Exe {
+    // A new folder holding a copy of the built program, so its ini and history start empty.
+    public static string Folder() {
+        string dir = Path.Combine(Path.GetTempPath(), "codex-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.Copy(typeof(Program).Assembly.Location, Path.Combine(dir, "CodexOverlay.exe"));
+        return dir;
+    }
+
+    public static (int, string) Run(string dir, string args, int seconds = 60) {
+        var start = new ProcessStartInfo("mono", "CodexOverlay.exe " + args) {
+            WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        using (var p = Process.Start(start)) {
+            string output = p.StandardOutput.ReadToEndAsync().Result + p.StandardError.ReadToEnd();
+            if (!p.WaitForExit(seconds * 1000)) {
+                p.Kill();
+                throw new TimeoutException("CodexOverlay.exe " + args);
+            }
+            return (p.ExitCode, output);
+        }
+    }
+}
