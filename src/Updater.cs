@@ -20,7 +20,8 @@ using System.Windows.Forms;
 
 // Finds and fetches a newer overlay from the published downloads manifest.
 internal static class Updater {
-    private const string Manifest = "https://updates.example/downloads/version.json";
+    // CODEX_UPDATES points it elsewhere, such as the stand-in site on this machine (stubs/)
+    private static string Manifest { get { return Environment.GetEnvironmentVariable("CODEX_UPDATES") ?? "https://updates.example/downloads/version.json"; } }
 
     // what's ready to install - null until the check finds one
     public static volatile string Latest, Problem;
