@@ -68,6 +68,7 @@ internal sealed class AppWindow : Form {
         var poll = new System.Windows.Forms.Timer { Interval = 500 };
         poll.Tick += (s, e) => ShowUpdate();
         poll.Start();
+        Disposed += (s, e) => poll.Dispose();
 
         var frame = new Frame(list);
         frame.SetBounds(Ui.S(24), Ui.S(8), Ui.S(280), Ui.S(488));
