@@ -1458,6 +1458,7 @@ internal class Decoder {
                 + (x.Item4 >= 0 ? $", {x.Item4} used" : "") + $", {x.Item6} hit ({HitRate(x.Item4, x.Item5, x.Item6):P0}), {x.Item7} crit)")),
         };
         if (sum.Aggro.Count > 0) sum.Lines.Add(AggroLine(sum));
+        ResistLines(sum);
         // The character's level, when it wasn't seen, from its last fight that had it.
         if (sum.YourLevel == 0) sum.YourLevel = History.LastOrDefault(x => x.Who == sum.Who && sum.Who != null && x.YourLevel > 0)?.YourLevel ?? 0;
         toon.LastFight = sum;
