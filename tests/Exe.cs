@@ -12,6 +12,14 @@ internal static class Exe {
         return dir;
     }
 
+    // The stand-in capture in the repo's stubs/, found from the folder holding CodexOverlay.csproj.
+    // The test assembly's own folder, not its shadow copy.
+    public static string Capture() {
+        var d = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(Exe).Assembly.CodeBase).LocalPath));
+        while (!File.Exists(Path.Combine(d.FullName, "CodexOverlay.csproj"))) d = d.Parent;
+        return Path.Combine(d.FullName, "stubs", "session.cap");
+    }
+
     public static (int, string) Run(string dir, string args, int seconds = 60) {
         var start = new ProcessStartInfo("mono", "CodexOverlay.exe " + args) {
             WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true

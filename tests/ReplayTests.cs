@@ -8,18 +8,10 @@ using Xunit;
 public class ReplayTests {
     const long Me = 1, Ally = 2, Mob = 9;
 
-    // The stand-in capture in the repo's stubs/, found from the folder holding CodexOverlay.csproj.
-    // The test assembly's own folder, not its shadow copy.
-    static string Capture() {
-        var d = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(ReplayTests).Assembly.CodeBase).LocalPath));
-        while (!File.Exists(Path.Combine(d.FullName, "CodexOverlay.csproj"))) d = d.Parent;
-        return Path.Combine(d.FullName, "stubs", "session.cap");
-    }
-
     [Fact]
     public void ReplayWritesTheLogOfTheSession() {
         string dir = Exe.Folder();
-        var (code, output) = Exe.Run(dir, "--replay \"" + Capture() + "\" --log out.txt");
+        var (code, output) = Exe.Run(dir, "--replay \"" + Exe.Capture() + "\" --log out.txt");
         Assert.True(code == 0, output);
         string log = File.ReadAllText(Path.Combine(dir, "out.txt"));
         Assert.Contains("me = 4242", log);

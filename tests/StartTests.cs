@@ -26,8 +26,10 @@ public class StartTests {
         Assert.Contains("ready.Tester=A;B;C", File.ReadAllLines(ini));
         Assert.Contains("ready.hide=X", File.ReadAllLines(ini));
 
-        File.WriteAllLines(ini, File.ReadAllLines(ini).Select(l => l.StartsWith("ready=") ? "ready=D" : l));
-        Exe.Run(dir, "--selftest");
+        // ports: a range that holds none of the capture's ports leaves every packet out.
+        File.WriteAllLines(ini, File.ReadAllLines(ini).Select(l => l.StartsWith("ready=") ? "ready=D" : l.StartsWith("ports=") ? "ports=22000" : l));
+        Exe.Run(dir, "--replay \"" + Exe.Capture() + "\" --log out.txt");
         Assert.Contains("ready.Tester=A;B;C", File.ReadAllLines(ini));
+        Assert.Contains("packets=0 ", File.ReadAllText(Path.Combine(dir, "out.txt")));
     }
 }
