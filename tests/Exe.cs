@@ -8,7 +8,7 @@ internal static class Exe {
     public static string Folder() {
         string dir = Path.Combine(Path.GetTempPath(), "codex-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        // off Windows, with the user32/gdi32 stand-in and the dllmap that sends Mono to it
+        // with the user32/gdi32 stand-in and the dllmap that sends Mono to it (stubs/)
         foreach (string name in new[] { "CodexOverlay.exe", "CodexOverlay.exe.config", "libwinstub.so" })
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(dir, name));
         return dir;
