@@ -8,8 +8,18 @@ internal static class Exe {
     public static string Folder() {
         string dir = Path.Combine(Path.GetTempPath(), "codex-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        File.Copy(typeof(Program).Assembly.Location, Path.Combine(dir, "CodexOverlay.exe"));
+        // with the user32/gdi32 stand-in and the dllmap that sends Mono to it (stubs/)
+        foreach (string name in new[] { "CodexOverlay.exe", "CodexOverlay.exe.config", "libwinstub.so" })
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(dir, name));
         return dir;
+    }
+
+    // The stand-in capture in the repo's stubs/, found from the folder holding CodexOverlay.csproj.
+    // The test assembly's own folder, not its shadow copy.
+    public static string Capture() {
+        var d = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(Exe).Assembly.CodeBase).LocalPath));
+        while (!File.Exists(Path.Combine(d.FullName, "CodexOverlay.csproj"))) d = d.Parent;
+        return Path.Combine(d.FullName, "stubs", "session.cap");
     }
 
     public static (int, string) Run(string dir, string args, int seconds = 60) {
