@@ -2,6 +2,7 @@
 // rules its panels rest on.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -84,6 +85,72 @@ public class OverlayTests {
             Assert.Empty(Overlay.MissingOn(settings, toon, 100));
         } finally {
             settings.Remove("debuffs.watch.Brannoc");
+        }
+    }
+
+    // Under Xvfb with the user32/gdi32 stand-in beside the exe: frames are presented (the stand-in
+    // writes each to CODEX_FRAME) and the fight the capture closes is kept beside the exe.
+    [Fact]
+    public void LiveReplayPresentsFramesAndKeepsTheFight() {
+        string dir = Exe.Folder(), built = Path.GetDirectoryName(new Uri(typeof(Exe).Assembly.CodeBase).LocalPath);
+        foreach (string file in new[] { "CodexOverlay.exe.config", "libwinstub.so" })
+            File.Copy(Path.Combine(built, file), Path.Combine(dir, file));
+        var start = new ProcessStartInfo("mono", "CodexOverlay.exe --replay \"" + Exe.Capture() + "\" --speed 20") { WorkingDirectory = dir, UseShellExecute = false };
+        start.EnvironmentVariables["CODEX_FRAME"] = Path.Combine(dir, "frame.png");
+        string fights = Path.Combine(dir, "fights.txt"), history = Path.Combine(dir, "history.tsv");
+        using (Process p = Process.Start(start)) {
+            for (int i = 0; i < 60 && !(File.Exists(fights) && File.ReadAllText(fights).Contains("Bloodthorn")); i++)
+                System.Threading.Thread.Sleep(500);
+            p.Kill();
+        }
+        using (var frame = new Bitmap(Path.Combine(dir, "frame.png")))
+            Assert.Equal(new Size(1280, 1024), frame.Size);
+        Assert.Contains("Bloodthorn the Ravenous (62) · killed in", File.ReadAllText(fights));
+        Assert.Contains(File.ReadLines(history), l => l.StartsWith("F\t") && l.Contains("Bloodthorn the Ravenous"));
+    }
+
+    [Fact]
+    public void TheGameIsTheForegroundMainWindowOfANamedProcess() {
+        var processes = new[] { ("notepad", (IntPtr)5), ("HD-Player", (IntPtr)7) };
+        var windows = new List<string> { "dnplayer", "hd-player" };
+        Assert.True(Overlay.IsGame((IntPtr)7, true, false, processes, windows));
+        Assert.False(Overlay.IsGame((IntPtr)5, true, false, processes, windows));
+        Assert.False(Overlay.IsGame((IntPtr)7, true, true, processes, windows));
+        Assert.False(Overlay.IsGame((IntPtr)7, false, false, processes, windows));
+    }
+
+    // Each tone once per event, however many frames see it.
+    [Fact]
+    public void TonesSoundOncePerEvent() {
+        var cues = new Cues();
+        var toon = new Toon();
+        toon.Buffs[101] = 104;
+        toon.Alerts.Add(new Alert { T = 80, Bad = true });
+        var buffs = new List<string> { "Steady Aim" };
+        List<(int, double)> Skill(double left) => new List<(int, double)> { (60, left) };
+        Assert.Empty(cues.Due(toon, buffs, Skill(12), 90));
+        toon.Alerts.Add(new Alert { T = 99, Text = "Lure of Fire removed", Bad = true });
+        Assert.Equal(new[] { Tone.Expiring, Tone.Alert }, cues.Due(toon, buffs, Skill(2), 100).ToArray());
+        Assert.Empty(cues.Due(toon, buffs, Skill(1.8), 100.2));
+        Assert.Equal(new[] { Tone.Ready }, cues.Due(toon, buffs, Skill(0), 103).ToArray());
+        Assert.Empty(cues.Due(toon, buffs, Skill(0), 103.2));
+    }
+
+    // A panel dropped keeps its top left as a fraction of the frame, held inside it.
+    [Fact]
+    public void ADropSavesThePanelsFraction() {
+        var settings = new Settings();
+        string was = settings["panel.damage"];
+        try {
+            using (var overlay = new Overlay(settings)) {
+                overlay.Frame(new Size(1000, 500)).Dispose();
+                overlay.Drop("damage", new Point(250, 100));
+                Assert.Equal("0.250,0.200", new Settings()["panel.damage"]);
+                overlay.Drop("damage", new Point(-40, 700));
+                Assert.Equal("0.000,0.998", new Settings()["panel.damage"]);
+            }
+        } finally {
+            settings["panel.damage"] = was;
         }
     }
 }
