@@ -81,6 +81,8 @@ public class HistoryTests {
     }
 }
 
+// OverlayTests writes the same ini beside the tests.
+[Collection("history")]
 public class SettingsTests {
     [Fact]
     public void ListKeyAndPositions() {
