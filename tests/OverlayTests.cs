@@ -92,9 +92,7 @@ public class OverlayTests {
     // writes each to CODEX_FRAME) and the fight the capture closes is kept beside the exe.
     [Fact]
     public void LiveReplayPresentsFramesAndKeepsTheFight() {
-        string dir = Exe.Folder(), built = Path.GetDirectoryName(new Uri(typeof(Exe).Assembly.CodeBase).LocalPath);
-        foreach (string file in new[] { "CodexOverlay.exe.config", "libwinstub.so" })
-            File.Copy(Path.Combine(built, file), Path.Combine(dir, file));
+        string dir = Exe.Folder();
         var start = new ProcessStartInfo("mono", "CodexOverlay.exe --replay \"" + Exe.Capture() + "\" --speed 20") { WorkingDirectory = dir, UseShellExecute = false };
         start.EnvironmentVariables["CODEX_FRAME"] = Path.Combine(dir, "frame.png");
         string fights = Path.Combine(dir, "fights.txt"), history = Path.Combine(dir, "history.tsv");
