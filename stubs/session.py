@@ -183,8 +183,9 @@ def build():
     s.up(31.0, cast(52, BOSS))
     s.down(31.3, s.damage(s.row(ME, BOSS, 1, 52, 3100, 21)))
     s.down(32.0, s.damage(s.row(ME, BOSS, 0, 0, 700, 22)))
-    s.up(33.0, cast(61, BOSS))
-    s.down(33.3, s.damage(s.row(ME, BOSS, 1, 61, 4000, 23, crit=1)))
+    # This cast comes over 30 s after the Lurker's last hit, so that fight closes before the kill.
+    s.up(39.0, cast(61, BOSS))
+    s.down(39.3, s.damage(s.row(ME, BOSS, 1, 61, 4000, 23, crit=1)))
     s.down(40.0, server(13018, ints(0, 61)))
     return s.records
 

@@ -28,12 +28,13 @@ public class OverlayTests {
         Assert.True(code == 0, output);
     }
 
-    // 20 s in, the fight on Bloodthorn is on and no fight has ended; at 31 s --flush summarises it.
+    // 20 s in, the fight on Bloodthorn is on and no fight has ended; after the kill, at 41 s, its
+    // summary shows (--flush closing nothing newer).
     [Fact]
     public void PngShowsThePanelsOfTheMoment() {
         string dir = Exe.Folder();
         Png(dir, "fight.png 20");
-        Png(dir, "flushed.png 31 --flush");
+        Png(dir, "flushed.png 41 --flush");
         Assert.True(Shown(dir, "fight.png", "mobinfo") && Shown(dir, "fight.png", "target") && Shown(dir, "fight.png", "damage"));
         Assert.False(Shown(dir, "fight.png", "summary"));
         Assert.True(Shown(dir, "flushed.png", "summary"));
@@ -102,7 +103,7 @@ public class OverlayTests {
             p.Kill();
         }
         using (var frame = new Bitmap(Path.Combine(dir, "frame.png")))
-            Assert.Equal(new Size(1280, 1024), frame.Size);
+            Assert.Equal(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size, frame.Size);
         Assert.Contains("Bloodthorn the Ravenous (62) · killed in", File.ReadAllText(fights));
         Assert.Contains(File.ReadLines(history), l => l.StartsWith("F\t") && l.Contains("Bloodthorn the Ravenous"));
     }
