@@ -113,7 +113,7 @@ internal sealed partial class Overlay {
         }
         Add("Fight history", () => Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--history") { UseShellExecute = false }));
         Add("Open the app", () => Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false }));
-        Add(moving ? "Done moving" : "Move the panels", () => Move(!moving));
+        Add(moving ? "Done moving" : "Move the panels", () => MovePanels(!moving));
         if (Updater.Latest != null)
             Add(Updater.Busy ? "Updating…" : "Update to " + Updater.Latest, Updater.Update, !Updater.Busy);
         if (Updater.Problem != null)
@@ -125,7 +125,7 @@ internal sealed partial class Overlay {
     }
 
     // While moving, the window takes the mouse and every panel shows, empty or not.
-    void Move(bool on) {
+    void MovePanels(bool on) {
         moving = on;
         int style = Win.GetWindowLong(Handle, Win.GWL_EXSTYLE);
         Win.SetWindowLong(Handle, Win.GWL_EXSTYLE, on ? style & ~Win.WS_EX_TRANSPARENT : style | Win.WS_EX_TRANSPARENT);
