@@ -727,7 +727,7 @@ internal class Decoder {
                         }
                         // Kept by hit id so a hit the server later takes back can be subtracted
                         // exactly.
-                        if (id != 0) fight.MyHitsById[id] = (name, Math.Max(damage, 0), kind, landed, damage > 0 && crit != 0);
+                        if (id != 0) fight.MyHitsById[id] = (name, Math.Max(damage, 0), kind, landed, damage > 0 && crit != 0, aggro);
                     }
                     // HpBefore feeds Reverse and the end-of-message HP list, HitHp the shield
                     // split, and HpMax the damage estimate in EndFight.
@@ -793,7 +793,8 @@ internal class Decoder {
                                 total.Crits--;
                                 fight.MyCrits--;
                             }
-                            total.Aggro -= hit.Item2 * AggroPerDamage;
+                            if (hit.Item6.HasValue) total.Aggro -= hit.Item6.Value;
+                            else total.AggroMissing--;
                         }
                         if (hit.Item2 > 0) {
                             fight.MyHits--;

@@ -477,13 +477,15 @@ internal static class Capture {
 			foreach (UnicastIPAddressInformation address in adapter.GetIPProperties().UnicastAddresses) {
 				if (address.Address.AddressFamily != AddressFamily.InterNetwork)
 					continue;
+				Socket socket = null;
 				try {
-					Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+					socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
 					socket.Bind(new IPEndPoint(address.Address, 0));
 					socket.IOControl(IOControlCode.ReceiveAll, BitConverter.GetBytes(1), new byte[4]);
 					new Thread(() => Loop(socket)) { IsBackground = true }.Start();
 					count++;
 				} catch (SocketException) {
+					socket?.Close();
 				}
 			}
 		}

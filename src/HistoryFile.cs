@@ -120,6 +120,7 @@ internal static class HistoryFile {
             try {
                 switch (f[0]) {
                 case "F":
+                    row = null;
                     fights.Add(cur = new Summary {
                         T = D(f[1]), Secs = D(f[2]), CritRate = D(f[3]), PeakDps = D(f[4]),
                         Mine = long.Parse(f[5]), All = long.Parse(f[6]), Died = f[7] == "1",
@@ -140,6 +141,7 @@ internal static class HistoryFile {
                         f.Length > 6 ? int.Parse(f[6]) : 0, f.Length > 7 ? int.Parse(f[7]) : -1));
                     break;
                 case "A":
+                    row = null;
                     cur.Avg.Add(row = new StatRow {
                         Stat = f[1], Base = f[2].Length > 0 ? (double?)D(f[2]) : null,
                         Change = D(f[3]), Applied = D(f[4]), Uptime = D(f[5]), Maxed = D(f[6]),
@@ -148,8 +150,9 @@ internal static class HistoryFile {
                     });
                     break;
                 case "R":
-                    // An "R" line before any "A" line, or any detail line before an "F", throws
-                    // and is dropped by the catch below.
+                    // An "R" line before any "A" line of its entry, or after an "A" line that
+                    // didn't parse, or any detail line before an "F", throws and is dropped by the
+                    // catch below.
                     row.Sources.Add((f[1], int.Parse(f[2]), D(f[3]), D(f[4])));
                     break;
                 case "L":

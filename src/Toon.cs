@@ -69,8 +69,8 @@ internal class Fight {
     public readonly Dictionary<string, (long, int)> Heals = new Dictionary<string, (long, int)>();
     public readonly Dictionary<string, SkillTotal> BySkill = new Dictionary<string, SkillTotal>();
     public readonly List<(double, int)> MyDamage = new List<(double, int)>();
-    // hit id to (name, damage, kind, landed, crit)
-    public readonly Dictionary<int, (string, int, int, bool, bool)> MyHitsById = new Dictionary<int, (string, int, int, bool, bool)>();
+    // hit id to (name, damage, kind, landed, crit, aggro or null when unknown)
+    public readonly Dictionary<int, (string, int, int, bool, bool, double?)> MyHitsById = new Dictionary<int, (string, int, int, bool, bool, double?)>();
     // snapshots of (status, stat, shift, expiry)
     public readonly List<(double, List<(int, string, double, double)>)> Timeline = new List<(double, List<(int, string, double, double)>)>();
 }

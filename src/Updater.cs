@@ -111,10 +111,11 @@ internal static class Updater {
                         catch (IOException) { }  // the one running right now can't be replaced - it's kept this run
                 }
                 // File.Move fails when the target exists, so a leftover old file is removed first;
-                // the running exe is then renamed aside and the new one takes its name.
+                // the running exe is then renamed aside and the new one takes its name, or, should
+                // that fail, the running one gets its name back.
                 if (File.Exists(old)) File.Delete(old);
                 File.Move(exe, old);
-                File.Move(quarantine, exe);
+                try { File.Move(quarantine, exe); } catch (Exception) { File.Move(old, exe); throw; }
                 try { File.Delete(zip); } catch (IOException) { }
                 if (BeforeRestart != null) BeforeRestart();
                 Process.Start(new ProcessStartInfo(exe, RestartArgs) { UseShellExecute = false });
