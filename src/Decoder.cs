@@ -1191,13 +1191,13 @@ internal class Decoder {
 
         var back = loaded.Single();
         bool same = back.T == saved.T && back.PeakDps == saved.PeakDps && back.Mine == saved.Mine && back.Died && back.Name == saved.Name
-            && back.Skills.Single().Item3 == 490000 && back.Skills.Single().Item4 == 100 && back.Skills.Single().Item6 == 75
-            && back.Skills.Single().Item7 == 9 && back.Avg.Count == 2
+            && back.Skills.Single().Damage == 490000 && back.Skills.Single().Casts == 100 && back.Skills.Single().Landed == 75
+            && back.Skills.Single().Crits == 9 && back.Avg.Count == 2
             && back.Avg[0].Base == 3000 && back.Avg[0].Maxed == 0.8 && back.Avg[0].Peak == -2850
-            && back.Avg[0].Sources.Single().Item1 == "Lure of Fire" && !back.Avg[1].Base.HasValue && back.Lines.Single() == "You: ..."
-            && back.Healed == 50 && back.Heals.Single().Item2 == 50 && back.Tpl == 123 && back.Who == "Tester" && back.YourLevel == 215;
+            && back.Avg[0].Sources.Single().Name == "Lure of Fire" && !back.Avg[1].Base.HasValue && back.Lines.Single() == "You: ..."
+            && back.Healed == 50 && back.Heals.Single().Amount == 50 && back.Tpl == 123 && back.Who == "Tester" && back.YourLevel == 215;
         bool text = same && stored && back.Aggro.Single() is var aggroRow
-            && aggroRow.Item1 == "Taunt" && aggroRow.Item2 == 39 && aggroRow.Item3 == 2262271 && aggroRow.Item4;
+            && aggroRow.Name == "Taunt" && aggroRow.Icon == 39 && aggroRow.Aggro == 2262271 && aggroRow.SomeUnknown;
         text &= BuilderText(saved) == "The Codex resists v1 | Bloodthorn the Ravenous | Piercing 394 | Slashing 394 | Crushing 394 | Heat 2659 | Cold 0 | Magic 0 | Defence 0 | Evasion 0";
         // With base 4000 and a spread of −3900 for 100 seconds and −2800 for 200 seconds,
         // EquivalentChange must round to 3319 at level 220 and to 3339 when the character's level
@@ -1453,10 +1453,10 @@ internal class Decoder {
                       + (f.Overkill >= 0 ? $" of which {f.Overkill:N0} past its last HP (the leaderboard likely credits {f.Mine - f.Overkill:N0})" : "")),
             $"You: {f.Mine:N0} damage · {f.Mine / secs:N0} DPS average · {sum.PeakDps:N0} peak (best 10s) · {(sum.All > 0 ? (double)f.Mine / sum.All : 0):P0} of all damage · {sum.CritRate:P0} crits"
                 + (f.Healed > 0 ? " · mob healed " + f.Healed.ToString("N0") + " (" + string.Join(", ", HealLines(sum.Heals).Take(3)) + ")" : "")
-                + (sum.Absorbed.Count > 0 ? " · shields took " + string.Join(", ", sum.Absorbed.Select(x => $"{x.Item2:N0} ({x.Item1})")) + ", not counted" : ""),
+                + (sum.Absorbed.Count > 0 ? " · shields took " + string.Join(", ", sum.Absorbed.Select(x => $"{x.Amount:N0} ({x.Name})")) + ", not counted" : ""),
             "Skills: " + string.Join(" · ", sum.Skills.Take(8).Select(x =>
-                $"{x.Item1} {K(x.Item3)} ({(double)x.Item3 / f.Mine:P0}"
-                + (x.Item4 >= 0 ? $", {x.Item4} used" : "") + $", {x.Item6} hit ({HitRate(x.Item4, x.Item5, x.Item6):P0}), {x.Item7} crit)")),
+                $"{x.Name} {K(x.Damage)} ({(double)x.Damage / f.Mine:P0}"
+                + (x.Casts >= 0 ? $", {x.Casts} used" : "") + $", {x.Landed} hit ({HitRate(x.Casts, x.Hits, x.Landed):P0}), {x.Crits} crit)")),
         };
         if (sum.Aggro.Count > 0) sum.Lines.Add(AggroLine(sum));
         ResistLines(sum);
@@ -1472,11 +1472,11 @@ internal class Decoder {
 
     static string AggroLine(Summary s) {
         // Estimate only, labelled as such everywhere it's printed.
-        long total = s.Aggro.Sum(x => x.Item3);
+        long total = s.Aggro.Sum(x => x.Aggro);
         // Each skill's share is of the summed aggro, and "+?" marks skills with unknown uses.
         return $"Aggro (estimate): {total:N0} · {total / s.Secs:N0} per second · "
-            + string.Join(" · ", s.Aggro.Take(8).Select(x => $"{x.Item1} {K(x.Item3)}{(x.Item4 ? "+?" : "")} ({(total != 0 ? (double)x.Item3 / total : 0):P0})"))
-            + (s.Aggro.Any(x => x.Item4) ? " · +?: some uses unknown (your stats weren't seen: start the overlay before logging in)" : "");
+            + string.Join(" · ", s.Aggro.Take(8).Select(x => $"{x.Name} {K(x.Aggro)}{(x.SomeUnknown ? "+?" : "")} ({(total != 0 ? (double)x.Aggro / total : 0):P0})"))
+            + (s.Aggro.Any(x => x.SomeUnknown) ? " · +?: some uses unknown (your stats weren't seen: start the overlay before logging in)" : "");
     }
 
     static string TitleOf(Summary s) {
@@ -1548,7 +1548,7 @@ internal class Decoder {
                       + ") · at max " + (double.IsNaN(r.Maxed) ? "reached (time not recorded)" : r.Maxed > 0 ? r.Maxed.ToString("P0") + " of the fight" : "never")
                     : " · max unknown (base unknown)")
                 + (Math.Abs(r.Applied - r.Change) >= 1 ? " · " + Signed(r.Applied) + " applied on average, the rest was over the max" : "")
-                + ". Debuffs: " + string.Join(", ", r.Sources.Select(x => $"{x.Item1} {Signed(x.Item3)} (up {x.Item4:P0})")));
+                + ". Debuffs: " + string.Join(", ", r.Sources.Select(x => $"{x.Name} {Signed(x.Applied)} (up {x.Uptime:P0})")));
         }
     }
 

@@ -89,17 +89,17 @@ internal static class HistoryFile {
                 s.Tpl, s.Healed, Clean(s.Who ?? ""), Clean(s.Label ?? ""), N(s.FightSecs), s.YourLevel)
         };
         foreach (var x in s.Skills)
-            lines.Add(string.Join("\t", "S", Clean(x.Name), x.Hits, x.Dmg, x.Crit, x.Lo, x.Hi, x.Dt));
+            lines.Add(string.Join("\t", "S", Clean(x.Name), x.Icon, x.Damage, x.Casts, x.Hits, x.Landed, x.Crits));
         foreach (var a in s.Avg) {
             lines.Add(string.Join("\t", "A", a.Stat, a.Base.HasValue ? N(a.Base.Value) : "", N(a.Change),
                 N(a.Applied), N(a.Uptime), N(a.Maxed), N(a.Peak), a.Conf ?? ""));
             // Each "R" line must follow its "A" line, because Load attaches sources to the most
             // recent stat row.
-            lines.AddRange(a.Sources.Select(x => string.Join("\t", "R", Clean(x.Name), x.Hits, N(x.Applied), N(x.Missed))));
+            lines.AddRange(a.Sources.Select(x => string.Join("\t", "R", Clean(x.Name), x.Icon, N(x.Applied), N(x.Uptime))));
         }
-        lines.AddRange(s.Heals.Select(x => string.Join("\t", "H", Clean(x.Who), x.Amt, x.Hits)));
-        lines.AddRange(s.Absorbed.Select(x => string.Join("\t", "X", Clean(x.Who), x.Amt)));
-        lines.AddRange(s.Aggro.Select(x => string.Join("\t", "G", Clean(x.Who), x.Hits, x.Dmg, x.Top ? 1 : 0)));
+        lines.AddRange(s.Heals.Select(x => string.Join("\t", "H", Clean(x.Name), x.Amount, x.Count)));
+        lines.AddRange(s.Absorbed.Select(x => string.Join("\t", "X", Clean(x.Name), x.Amount)));
+        lines.AddRange(s.Aggro.Select(x => string.Join("\t", "G", Clean(x.Name), x.Icon, x.Aggro, x.SomeUnknown ? 1 : 0)));
         // Each entry is its key followed by comma-separated "x:y" number pairs.
         lines.AddRange(s.Spread.Select(x => "W\t" + x.Key + "\t" + string.Join(",",
             x.Value.Select(v => N(v.Key) + ":" + N(v.Value)))));
@@ -134,8 +134,8 @@ internal static class HistoryFile {
                     if (f.Length > 16 && f[16].Length > 0) cur.YourLevel = int.Parse(f[16]);
                     break;
                 case "S":
-                    // Short "S" lines from older files get -1 for crit, 0 for the low and high
-                    // values, and -1 for Dt.
+                    // Short "S" lines from older files get -1 for the casts, 0 for the hits and
+                    // landed, and -1 for the crits.
                     cur.Skills.Add((f[1], int.Parse(f[2]), long.Parse(f[3]),
                         f.Length > 6 ? int.Parse(f[4]) : -1, f.Length > 6 ? int.Parse(f[5]) : 0,
                         f.Length > 6 ? int.Parse(f[6]) : 0, f.Length > 7 ? int.Parse(f[7]) : -1));

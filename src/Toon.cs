@@ -135,7 +135,7 @@ internal class StatRow {
     public string Stat, Conf;
     public double? Base;
     public double Change, Applied, Uptime, Maxed, Peak;
-    public readonly List<(string Name, int Hits, double Applied, double Missed)> Sources = new List<(string Name, int Hits, double Applied, double Missed)>();
+    public readonly List<(string Name, int Icon, double Applied, double Uptime)> Sources = new List<(string Name, int Icon, double Applied, double Uptime)>();
 }
 
 // One fight, as shown, logged and stored in the history.
@@ -146,11 +146,11 @@ internal class Summary {
     public int Level, Tpl, YourLevel;
     public string Name, Title, Who, Label;
     public List<string> Lines = new List<string>();
-    public readonly List<(string Name, int Hits, long Dmg, int Crit, int Lo, int Hi, int Dt)> Skills = new List<(string Name, int Hits, long Dmg, int Crit, int Lo, int Hi, int Dt)>();
+    public readonly List<(string Name, int Icon, long Damage, int Casts, int Hits, int Landed, int Crits)> Skills = new List<(string Name, int Icon, long Damage, int Casts, int Hits, int Landed, int Crits)>();
     public readonly List<StatRow> Avg = new List<StatRow>();
-    public readonly List<(string Who, long Amt, int Hits)> Heals = new List<(string Who, long Amt, int Hits)>();
-    public readonly List<(string Who, long Amt)> Absorbed = new List<(string Who, long Amt)>();
-    public readonly List<(string Who, int Hits, long Dmg, bool Top)> Aggro = new List<(string Who, int Hits, long Dmg, bool Top)>();
+    public readonly List<(string Name, long Amount, int Count)> Heals = new List<(string Name, long Amount, int Count)>();
+    public readonly List<(string Name, long Amount)> Absorbed = new List<(string Name, long Amount)>();
+    public readonly List<(string Name, int Icon, long Aggro, bool SomeUnknown)> Aggro = new List<(string Name, int Icon, long Aggro, bool SomeUnknown)>();
     public readonly Dictionary<string, Dictionary<double, double>> Spread = new Dictionary<string, Dictionary<double, double>>();
 
     // Older history entries have no FightSecs, so the window falls back to the time on the mob.
