@@ -114,7 +114,7 @@ internal static class HistoryFile {
         var fights = new List<Summary>();
         Summary cur = null;
         StatRow row = null;
-        bool v8 = false;  // set per entry by its own column count, so an old file's healed total still adds up
+        bool healedColumn = false;  // set per entry by its own column count, so an old file's healed total still adds up
         foreach (var line in File.ReadLines(Path)) {
             var f = line.Split('\t');
             try {
@@ -126,9 +126,9 @@ internal static class HistoryFile {
                         Mine = long.Parse(f[5]), All = long.Parse(f[6]), Died = f[7] == "1",
                         Level = int.Parse(f[8]), Name = f[9], Title = f[10], Lines = new List<string>()
                     });
-                    v8 = f.Length > 13;
-                    if (v8) { cur.Tpl = int.Parse(f[11]); cur.Healed = long.Parse(f[12]);
-                              cur.Who = f[13].Length > 0 ? f[13] : null; }
+                    healedColumn = f.Length > 13;
+                    if (healedColumn) { cur.Tpl = int.Parse(f[11]); cur.Healed = long.Parse(f[12]);
+                                        cur.Who = f[13].Length > 0 ? f[13] : null; }
                     if (f.Length > 14 && f[14].Length > 0) cur.Label = f[14];
                     if (f.Length > 15) cur.FightSecs = D(f[15]);
                     if (f.Length > 16 && f[16].Length > 0) cur.YourLevel = int.Parse(f[16]);
@@ -160,7 +160,7 @@ internal static class HistoryFile {
                     break;
                 case "H":
                     cur.Heals.Add((f[1], long.Parse(f[2]), int.Parse(f[3])));
-                    if (!v8) cur.Healed += long.Parse(f[2]);  // old files have the amount but no healed column
+                    if (!healedColumn) cur.Healed += long.Parse(f[2]);  // old files have the amount but no healed column
                     break;
                 case "X":
                     cur.Absorbed.Add((f[1], long.Parse(f[2])));
