@@ -620,7 +620,7 @@ internal class Decoder {
             // While the character is unknown, a row that matches a pending press of the same skill
             // on the same target within 4 seconds is a vote for its source. The second vote for
             // one source names it as the character.
-            if (toon.Me == 0 && toon.Pending.TryGetValue((skill, (long)target), out double pressed) && t - pressed < 4) {
+            if (toon.Me == 0 && toon.Pending.TryGetValue((skill, target), out double pressed) && t - pressed < 4) {
                 toon.MeVotes[source] = toon.MeVotes.TryGetValue(source, out int votes) ? votes + 1 : 1;
                 if (toon.MeVotes[source] >= 2) {
                     toon.Me = source;
@@ -630,7 +630,7 @@ internal class Decoder {
             // Outcomes 1 to 6 and 12 are misses. A miss clears the pending press so Others can't
             // later credit the character with a status from it.
             bool missed = outcome >= 1 && outcome <= 6 || outcome == 12;
-            if (source == toon.Me && missed) toon.Pending.Remove((skill, (long)target));
+            if (source == toon.Me && missed) toon.Pending.Remove((skill, target));
             // Fight tracking needs the character to be known and the target to be a known spawn or
             // NPC.
             if (toon.Me != 0 && (toon.Spawns.ContainsKey(target) || toon.Npcs.Contains(target))) {
@@ -657,7 +657,7 @@ internal class Decoder {
                         // what is left of it. For example: shield 500, HP 10000 before, 800
                         // damage, HP 9600 after. The drop is 400, so 400 is absorbed, 400 is
                         // counted as damage, and 100 shield is left.
-                        int absorbed = (int)Math.Min(fight.ShieldLeft, Math.Min((long)damage, Math.Max(0L, damage - Math.Max(0L, fight.HitHp - hp))));
+                        int absorbed = (int)Math.Min(fight.ShieldLeft, Math.Min(damage, Math.Max(0L, damage - Math.Max(0L, fight.HitHp - hp))));
                         if (absorbed > 0) {
                             fight.ShieldLeft -= absorbed;
                             damage -= absorbed;

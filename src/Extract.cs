@@ -121,8 +121,8 @@ internal static class Program {
 					foreach (KeyValuePair<string, Toon> toon in Dec.Toons) {
 						log.WriteLine(string.Format("toon {0}: me={1} name={2} level={3} skills={4} hits={5} buffs seen=",
 								toon.Key, toon.Value.Me, toon.Value.Name, toon.Value.Level, toon.Value.Known.Count, toon.Value.Hits.Count)
-							+ string.Join(",", toon.Value.SeenBuffs.Select<int, string>(Data.Status))
-							+ " long cooldowns=" + string.Join(",", toon.Value.LongSkills.Select<int, string>(Data.Skill))
+							+ string.Join(",", toon.Value.SeenBuffs.Select(Data.Status))
+							+ " long cooldowns=" + string.Join(",", toon.Value.LongSkills.Select(Data.Skill))
 							+ " last DoT totals=" + string.Join(", ", toon.Value.Dots.Values.Select(dot => string.Format("{0} {1} x{2}", dot.Name, dot.Total, dot.Ticks))));
 					}
 					log.WriteLine(string.Format("packets={0} messages={1} errors={2}", Dec.Packets, Dec.Messages, Dec.Errors));
@@ -318,7 +318,7 @@ internal static class Tones {
 	/// to at most 11 waves per tone.
 	/// </summary>
 	public static void Play(Tone tone, float volume) {
-		int level = (int)Math.Round((double)(Math.Max(0f, Math.Min(1f, volume)) * 10f));
+		int level = (int)Math.Round(Math.Max(0f, Math.Min(1f, volume)) * 10f);
 		byte[] wave;
 		if (!cache.TryGetValue((tone, level), out wave))
 			cache[(tone, level)] = wave = Make(tone, level / 10f);
@@ -388,8 +388,8 @@ internal static class Tones {
 	}
 
 	public static void Demo() {
-		foreach (object tone in Enum.GetValues(typeof(Tone))) {
-			Play((Tone)tone, 0.6f);
+		foreach (Tone tone in Enum.GetValues(typeof(Tone))) {
+			Play(tone, 0.6f);
 			Thread.Sleep(1100);
 		}
 	}
