@@ -143,7 +143,7 @@ internal static class HistoryFile {
                 case "A":
                     row = null;
                     cur.Avg.Add(row = new StatRow {
-                        Stat = f[1], Base = f[2].Length > 0 ? (double?)D(f[2]) : null,
+                        Stat = f[1], Base = f[2].Length > 0 ? D(f[2]) : null,
                         Change = D(f[3]), Applied = D(f[4]), Uptime = D(f[5]), Maxed = D(f[6]),
                         Peak = f.Length > 7 ? D(f[7]) : D(f[3]),
                         Conf = f.Length > 8 && f[8].Length > 0 ? f[8] : null

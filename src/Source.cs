@@ -2,9 +2,6 @@
  * Plain data: Status carries an id, a level, seconds and two float values, and Tone names three
  * urgency levels.
  */
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Windows.Forms;
 
 // One status line, as fed to the overlay.
 internal struct Status {
